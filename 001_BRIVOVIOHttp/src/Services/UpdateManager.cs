@@ -154,6 +154,7 @@ namespace BRIVOVIO.Http.Services
             try
             {
                 OnStatusChanged(UpdateStatus.Downloading);
+                config = config ?? await _configManager.GetConfigAsync(false);
 
                 // 创建临时目录
                 var tempDir = Path.Combine(

@@ -83,17 +83,23 @@ namespace BRIVOVIO.Http.Tests
         public async Task Start_ChecksAtOnce_AndStopEndsTheTimer()
         {
             StandIn.WriteSettings(new RemoteConfig { RemoteConfigEnabled = false });
-            var manager = new UpdateManager { CheckInterval = TimeSpan.FromMilliseconds(100) };
+            var manager = new UpdateManager();
             var checks = 0;
             manager.StatusChanged += status =>
             {
                 if (status == UpdateStatus.NoUpdateAvailable) Interlocked.Increment(ref checks);
             };
 
+            // 默认间隔 30 分钟：只有立即执行的那次检查
+            manager.Start();
+            await Task.Delay(500);
+            Assert.Equal(1, checks);
+
+            manager.CheckInterval = TimeSpan.FromMilliseconds(100);
             manager.Start();
             await Task.Delay(1000);
             manager.Stop();
-            Assert.True(checks > 1);
+            Assert.True(checks > 3);
 
             await Task.Delay(300);
             var checksAfterStop = checks;

@@ -43,7 +43,7 @@ namespace BRIVOVIO.Http.Tests
         }
 
         [Fact]
-        public async Task DownloadUpdateAsync_FallsBackToMirror_AndFailsWhenBothDead()
+        public async Task DownloadUpdateAsync_FallsBackToMirror_FailsWhenBothDead_AndNeedsNoConfig()
         {
             using (var standIn = new StandIn())
             {
@@ -51,15 +51,11 @@ namespace BRIVOVIO.Http.Tests
                 var source = StandIn.TempFolder();
                 File.WriteAllText(Path.Combine(source, "new.txt"), "9.9");
                 ZipFile.CreateFromDirectory(source, Path.Combine(standIn.Folder, "update-9.9.zip"));
-                standIn.ServeConfig(new RemoteConfig
-                {
-                    PrimaryDownloadUrl = StandIn.DeadUrl + "/update-9.9.zip",
-                    MirrorDownloadUrl = standIn.Url + "/update-9.9.zip"
-                });
+                standIn.ServeConfig(new RemoteConfig { MirrorDownloadUrl = standIn.Url + "/update-9.9.zip" });
                 var manager = new UpdateManager();
                 var statuses = new List<UpdateStatus>();
                 manager.StatusChanged += statuses.Add;
-                var result = UpdateCheckResult.Available("1.0", "9.9", null, null, true);
+                var result = UpdateCheckResult.Available("1.0", "9.9", StandIn.DeadUrl + "/update-9.9.zip", null, true);
 
                 await manager.DownloadUpdateAsync(result);
 
@@ -75,6 +71,13 @@ namespace BRIVOVIO.Http.Tests
                 var deadConfig = new RemoteConfig { PrimaryDownloadUrl = StandIn.DeadUrl, MirrorDownloadUrl = StandIn.DeadUrl };
                 await Assert.ThrowsAnyAsync<Exception>(() => manager.DownloadUpdateAsync(result, deadConfig));
                 Assert.Equal(new[] { UpdateStatus.Downloading, UpdateStatus.Failed }, statuses.ToArray());
+
+                // 配置服务不可达时，按检查结果中的地址下载
+                StandIn.WriteSettings(new RemoteConfig { ConfigServicePrimary = StandIn.DeadUrl });
+                var withoutConfig = UpdateCheckResult.Available("1.0", "9.9", standIn.Url + "/update-9.9.zip", null, true);
+                Directory.Delete(extractPath, true);
+                await new UpdateManager().DownloadUpdateAsync(withoutConfig);
+                Assert.True(File.Exists(Path.Combine(extractPath, "new.txt")));
                 UpdateService.ClearUpdateMarker();
             }
         }

@@ -19,7 +19,7 @@ namespace BRIVOVIO.Updater
                 {
                     Console.WriteLine("❌ 无效的命令行参数");
                     Console.WriteLine("用法: updater.exe --install --wait-pid <PID> --update-path <路径>");
-                    WaitAndExit(3);
+                    WaitAndExit(3, 1);
                     return;
                 }
 
@@ -29,7 +29,7 @@ namespace BRIVOVIO.Updater
             catch (Exception ex)
             {
                 Console.WriteLine($"❌ 更新器执行失败: {ex}");
-                WaitAndExit(5);
+                WaitAndExit(5, 1);
             }
         }
 
@@ -41,7 +41,7 @@ namespace BRIVOVIO.Updater
             if (string.IsNullOrEmpty(updatePath))
             {
                 Console.WriteLine("❌ 未指定更新路径");
-                WaitAndExit(3);
+                WaitAndExit(3, 1);
                 return;
             }
 
@@ -62,11 +62,11 @@ namespace BRIVOVIO.Updater
             else
             {
                 Console.WriteLine("❌ 更新失败，请手动重启应用");
-                WaitAndExit(5);
+                WaitAndExit(5, 1);
             }
         }
 
-        private static void WaitAndExit(int seconds)
+        private static void WaitAndExit(int seconds, int exitCode = 0)
         {
             Console.WriteLine($"⏳ {seconds}秒后退出...");
             for (int i = seconds; i > 0; i--)
@@ -74,7 +74,7 @@ namespace BRIVOVIO.Updater
                 Console.WriteLine($"倒计时: {i}秒");
                 Thread.Sleep(1000);
             }
-            Environment.Exit(0);
+            Environment.Exit(exitCode);
         }
 
         private static System.Collections.Generic.Dictionary<string, string> ParseArguments(string[] args)

@@ -172,6 +172,7 @@ namespace BRIVOVIO.Http.Services
 
                 // 下载更新包（主备尝试）
                 var downloadSuccess = await DownloadWithFallbackAsync(
+                    updateResult.DownloadUrl,
                     config,
                     zipPath
                 );
@@ -205,14 +206,15 @@ namespace BRIVOVIO.Http.Services
         }
 
         private async Task<bool> DownloadWithFallbackAsync(
+            string primaryUrl,
             RemoteConfig config,
             string zipPath)
         {
             // 尝试主下载地址
             try
             {
-                Console.WriteLine($"⬇️ 尝试主下载地址: {config.PrimaryDownloadUrl}");
-                await DownloadFileAsync(config.PrimaryDownloadUrl, zipPath);
+                Console.WriteLine($"⬇️ 尝试主下载地址: {primaryUrl}");
+                await DownloadFileAsync(primaryUrl, zipPath);
                 Console.WriteLine("✅ 主下载地址成功");
                 return true;
             }
@@ -221,7 +223,7 @@ namespace BRIVOVIO.Http.Services
                 Console.WriteLine($"❌ 主下载失败: {ex.Message}");
 
                 // 如果没有备用地址，直接返回失败
-                if (string.IsNullOrEmpty(config.MirrorDownloadUrl))
+                if (string.IsNullOrEmpty(config?.MirrorDownloadUrl))
                 {
                     return false;
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace BRIVOVIO.Updater
@@ -33,7 +34,7 @@ namespace BRIVOVIO.Updater
             }
         }
 
-        private static void RunInstallation(System.Collections.Generic.Dictionary<string, string> arguments)
+        private static void RunInstallation(Dictionary<string, string> arguments)
         {
             var updatePath = arguments.ContainsKey("update-path") ? arguments["update-path"] : null;
             var waitPid = arguments.ContainsKey("wait-pid") ? int.Parse(arguments["wait-pid"]) : 0;
@@ -77,9 +78,9 @@ namespace BRIVOVIO.Updater
             Environment.Exit(exitCode);
         }
 
-        private static System.Collections.Generic.Dictionary<string, string> ParseArguments(string[] args)
+        private static Dictionary<string, string> ParseArguments(string[] args)
         {
-            var arguments = new System.Collections.Generic.Dictionary<string, string>();
+            var arguments = new Dictionary<string, string>();
 
             for (int i = 0; i < args.Length; i++)
             {

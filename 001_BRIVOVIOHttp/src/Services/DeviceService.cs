@@ -18,38 +18,34 @@ namespace BRIVOVIO.Http.Services
 		public DeviceRequest CreateDevice()
 		{
 			var deviceInfo = DeviceFingerprintCollector.GetDetailedDeviceInfo();
-			string hardware = JsonConvert.SerializeObject(deviceInfo, Newtonsoft.Json.Formatting.Indented);
+			string hardware = JsonConvert.SerializeObject(deviceInfo, Formatting.Indented);
 
-			var request = new DeviceRequest
+			return new DeviceRequest
 			{
 				DeviceFingerprint = deviceInfo.Fingerprint,
 				DeviceName = deviceInfo.DeviceName,
 				HardwareInfo = hardware,
 				ClientVersion = deviceInfo.CurrentVersion
 			};
-			return request;
 		}
 
 		// 新增登录方法
 		public async Task<ApiResult<ApiResponse>> LoginAsync()
 		{
 			var request = CreateDevice();
-			var result = await _apiClient.PostAsync<ApiResult<ApiResponse>>("/Devices/Login", request);
-			return result;
+			return await _apiClient.PostAsync<ApiResult<ApiResponse>>("/Devices/Login", request);
 		}
 
 		// 新增登出方法
 		public async Task<ApiResult<object>> LogoutAsync()
 		{
 			var deviceInfo = DeviceFingerprintCollector.GetDetailedDeviceInfo();
-			var result = await _apiClient.GetAsync<ApiResult<object>>($"/Devices/Logout/{deviceInfo.Fingerprint}");
-			return result;
+			return await _apiClient.GetAsync<ApiResult<object>>($"/Devices/Logout/{deviceInfo.Fingerprint}");
 		}
 		// 新增刷新token方法
 		public async Task<ApiResult<ApiResponse>> RefreshTokenAsync(string refreshToken)
 		{
-			var result = await _apiClient.PostAsync<ApiResult<ApiResponse>>("/auth/refresh-token", new { refreshToken });
-			return result;
+			return await _apiClient.PostAsync<ApiResult<ApiResponse>>("/auth/refresh-token", new { refreshToken });
 		}
 
 	}

@@ -15,7 +15,7 @@ namespace BRIVOVIO.Http.Services
     {
         private readonly HttpService _httpService;
         private readonly RemoteConfigManager _configManager;
-        private System.Timers.Timer _autoCheckTimer;
+        private Timer _autoCheckTimer;
         private bool _isChecking;
 
         public event Action<UpdateStatus> StatusChanged;
@@ -33,7 +33,7 @@ namespace BRIVOVIO.Http.Services
         {
             Stop();
 
-            _autoCheckTimer = new System.Timers.Timer(CheckInterval.TotalMilliseconds);
+            _autoCheckTimer = new Timer(CheckInterval.TotalMilliseconds);
             _autoCheckTimer.Elapsed += async (s, e) => await AutoCheckInternalAsync();
             _autoCheckTimer.Start();
 

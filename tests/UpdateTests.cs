@@ -68,7 +68,7 @@ namespace BRIVOVIO.Http.Tests
                 Assert.Equal(new[] { UpdateStatus.Downloading, UpdateStatus.ReadyToInstall }, statuses.ToArray());
 
                 statuses.Clear();
-                var deadConfig = new RemoteConfig { PrimaryDownloadUrl = StandIn.DeadUrl, MirrorDownloadUrl = StandIn.DeadUrl };
+                var deadConfig = new RemoteConfig { MirrorDownloadUrl = StandIn.DeadUrl };
                 await Assert.ThrowsAnyAsync<Exception>(() => manager.DownloadUpdateAsync(result, deadConfig));
                 Assert.Equal(new[] { UpdateStatus.Downloading, UpdateStatus.Failed }, statuses.ToArray());
 
